@@ -172,8 +172,9 @@ internal static class Program
         // memory except langPtr.
         wparams = Marshal.PtrToStructure<WhisperFullParams>(paramsPtr);
         Whisper.whisper_free_params(paramsPtr);
-        // A null language pointer together with DetectLanguage=1 makes whisper pick the language
-        // itself. langPtr stays allocated until shutdown because wparams points at it.
+        // A null language pointer makes whisper pick the language itself; DetectLanguage stays 0,
+        // since 1 would only detect it and return with no text. langPtr stays allocated until
+        // shutdown because wparams points at it.
         langPtr = language == "auto" ? IntPtr.Zero : Marshal.StringToCoTaskMemUTF8(language);
         wparams.NThreads = threads;
         wparams.Translate = 0;
@@ -183,7 +184,7 @@ internal static class Program
         wparams.PrintSpecial = 0; wparams.PrintProgress = 0; wparams.PrintRealtime = 0; wparams.PrintTimestamps = 0;
         wparams.SuppressBlank = 1; wparams.SuppressNst = 1;
         wparams.Language = langPtr;
-        wparams.DetectLanguage = (byte)(language == "auto" ? 1 : 0);
+        wparams.DetectLanguage = 0;
 
         Interlocked.Exchange(ref _lastPingTicks, NowMs());
         // Checks every 5 s, so an idle process exits between 30 and 35 s after the last frame.
