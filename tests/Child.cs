@@ -49,5 +49,9 @@ sealed class Child : IDisposable
         return (output, child.Exit());
     }
 
-    public void Dispose() { try { process.Kill(true); } catch { } process.Dispose(); }
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill();
+        process.Dispose();
+    }
 }
