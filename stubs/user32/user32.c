@@ -42,10 +42,15 @@ static Display *begin(void)
 
 static void end(void) { pthread_mutex_unlock(&lock); }
 
-/* The window's attributes; 0 when it does not exist. */
-static int attributes(Display *d, uintptr_t hwnd, XWindowAttributes *a)
+/* The window's map state (IsUnmapped, IsUnviewable or IsViewable); -1 when it does not exist. */
+static int map_state(uintptr_t hwnd)
 {
-    return hwnd != 0 && XGetWindowAttributes(d, (Window)hwnd, a) && !failed;
+    Display *d = begin();
+    if (!d) return -1;
+    XWindowAttributes a;
+    int state = hwnd != 0 && XGetWindowAttributes(d, (Window)hwnd, &a) && !failed ? a.map_state : -1;
+    end();
+    return state;
 }
 
 uintptr_t GetForegroundWindow(void)
@@ -68,50 +73,25 @@ uintptr_t GetForegroundWindow(void)
     return top;
 }
 
-int IsWindow(uintptr_t hwnd)
-{
-    Display *d = begin();
-    if (!d) return 0;
-    XWindowAttributes a;
-    int exists = attributes(d, hwnd, &a);
-    end();
-    return exists;
-}
+int IsWindow(uintptr_t hwnd) { return map_state(hwnd) >= 0; }
 
-int IsWindowVisible(uintptr_t hwnd)
-{
-    Display *d = begin();
-    if (!d) return 0;
-    XWindowAttributes a;
-    int visible = attributes(d, hwnd, &a) && a.map_state == IsViewable;
-    end();
-    return visible;
-}
+int IsWindowVisible(uintptr_t hwnd) { return map_state(hwnd) == IsViewable; }
 
-int IsIconic(uintptr_t hwnd)
-{
-    Display *d = begin();
-    if (!d) return 0;
-    XWindowAttributes a;
-    int iconic = attributes(d, hwnd, &a) && a.map_state == IsUnmapped;
-    end();
-    return iconic;
-}
+int IsIconic(uintptr_t hwnd) { return map_state(hwnd) == IsUnmapped; }
 
 /* SW_RESTORE maps and raises the window; answers whether it was visible before. */
 int ShowWindowAsync(uintptr_t hwnd, int show)
 {
+    int state = map_state(hwnd);
     Display *d = begin();
     if (!d) return 0;
-    XWindowAttributes a;
-    int was_visible = attributes(d, hwnd, &a) && a.map_state != IsUnmapped;
-    if (show == SW_RESTORE && !failed)
+    if (show == SW_RESTORE && state >= 0)
     {
         XMapRaised(d, (Window)hwnd);
         XFlush(d);
     }
     end();
-    return was_visible;
+    return state > IsUnmapped;
 }
 
 /* Raises the window and gives it the input focus; false when the server refuses. */
@@ -133,12 +113,7 @@ intptr_t SendMessageTimeout(uintptr_t hwnd, unsigned int msg, uintptr_t wparam, 
 {
     (void)msg; (void)wparam; (void)lparam; (void)flags; (void)timeout;
     *result = 0;
-    Display *d = begin();
-    if (!d) return 0;
-    XWindowAttributes a;
-    int answered = attributes(d, hwnd, &a);
-    end();
-    return answered;
+    return map_state(hwnd) >= 0;
 }
 
 /* The pid of the client that created the window, through the X-Resource extension; 0 when unknown.
