@@ -99,7 +99,8 @@ public sealed class BitmapDecoder
         };
         using var canvas = new SKCanvas(upright);
         canvas.SetMatrix(matrix);
-        canvas.DrawBitmap(source, 0, 0);
+        using var image = SKImage.FromBitmap(source);
+        canvas.DrawImage(image, 0, 0, SKSamplingOptions.Default);
         return upright;
     }
 }
