@@ -37,10 +37,8 @@ public sealed class BitmapDecoder
     /// <summary>Reads the whole stream from its start; fails on bytes that are no image.</summary>
     public static Task<BitmapDecoder> CreateAsync(IRandomAccessStream stream)
     {
-        var bytes = new MemoryStream();
         stream.Data.Position = 0;
-        stream.Data.CopyTo(bytes);
-        var codec = SKCodec.Create(SKData.CreateCopy(bytes.ToArray())) ?? throw new InvalidDataException("not an image");
+        var codec = SKCodec.Create(SKData.Create(stream.Data)) ?? throw new InvalidDataException("not an image");
         return Task.FromResult(new BitmapDecoder(codec));
     }
 
@@ -48,7 +46,8 @@ public sealed class BitmapDecoder
     public uint PixelHeight => (uint)codec.Info.Height;
 
     // EXIF orientations 5 to 8 turn the image by 90 degrees, which swaps its sides.
-    bool Turned => codec.EncodedOrigin >= SKEncodedOrigin.LeftTop;
+    static bool Turns(SKEncodedOrigin origin) => origin >= SKEncodedOrigin.LeftTop;
+    bool Turned => Turns(codec.EncodedOrigin);
     public uint OrientedPixelWidth => Turned ? PixelHeight : PixelWidth;
     public uint OrientedPixelHeight => Turned ? PixelWidth : PixelHeight;
 
@@ -84,7 +83,7 @@ public sealed class BitmapDecoder
     static SKBitmap Upright(SKBitmap source, SKEncodedOrigin origin)
     {
         float w = source.Width, h = source.Height;
-        bool turned = origin >= SKEncodedOrigin.LeftTop;
+        bool turned = Turns(origin);
         var upright = new SKBitmap(source.Info.WithSize(turned ? source.Height : source.Width, turned ? source.Width : source.Height));
         // Each maps a source pixel (x, y) to its upright place (x', y').
         var matrix = origin switch
