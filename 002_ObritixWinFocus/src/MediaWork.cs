@@ -179,7 +179,7 @@ static class MediaWork
 
         // The answer could not be delivered, so nobody will ever resume this
         // token: drop it and play the sessions back now.
-        lock (Gate) { Held.Remove(token); }
+        lock (Gate) { Forget(token); }
         PlayWhereStillPaused(landed);
         return MediaSessions.Fail("timeout");
     }
@@ -208,7 +208,7 @@ static class MediaWork
         {
             // An empty token never matches. A token is removed on first use, so a repeat resume
             // with it falls back to the app names.
-            if (token.Length > 0 && Held.TryGetValue(token, out targets)) Held.Remove(token);
+            if (token.Length > 0 && Held.TryGetValue(token, out targets)) Forget(token);
         }
 
         // resumed[] is what changed: only sessions still paused are played, so
@@ -275,6 +275,15 @@ static class MediaWork
             w.WriteEndArray();
             w.WriteBoolean("inputClosed", true);
         });
+    }
+
+    /// <summary>Drops one token from Held and HeldOrder alike; called under Gate.</summary>
+    static void Forget(string token)
+    {
+        Held.Remove(token);
+        var kept = HeldOrder.ToArray();
+        HeldOrder.Clear();
+        foreach (var other in kept) if (other != token) HeldOrder.Enqueue(other);
     }
 
     /// <summary>Plays sessions still paused and reports those that accepted — a
