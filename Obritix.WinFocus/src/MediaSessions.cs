@@ -127,7 +127,7 @@ internal static class MediaSessions
         int bang = app.IndexOf('!');
         // The name before the bang is used only when the bang is not the first character; "!x" is
         // compared whole.
-        string part1 = bang > 0 ? app[..bang] : app;
+        string withoutAppId = bang > 0 ? app[..bang] : app;
         int slash = app.LastIndexOf('\\');
         // Example: for "{guid}\Obritix\Obritix.exe", leaf is "Obritix.exe", so the entry
         // "Obritix.exe" excludes it.
@@ -139,7 +139,7 @@ internal static class MediaSessions
             string candidate = family.Trim();
             if (candidate.Length == 0) continue;
             if (string.Equals(app, candidate, StringComparison.OrdinalIgnoreCase)) return true;
-            if (string.Equals(part1, candidate, StringComparison.OrdinalIgnoreCase)) return true;
+            if (string.Equals(withoutAppId, candidate, StringComparison.OrdinalIgnoreCase)) return true;
             if (string.Equals(leaf, candidate, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;
@@ -223,8 +223,8 @@ internal static class MediaSessions
         var answered = new Deadline();
         Check("deadline.answeredWorkerCannotBeAbandoned",
             answered.TryAnswer() && !answered.TryAbandon() && !answered.Abandoned);
-        var gavesUp = new Deadline();
-        Check("deadline.givenUpWorkerCannotDeliver", gavesUp.TryAnswer() && gavesUp.TryGiveUp() && !gavesUp.TryDeliver());
+        var givenUp = new Deadline();
+        Check("deadline.givenUpWorkerCannotDeliver", givenUp.TryAnswer() && givenUp.TryGiveUp() && !givenUp.TryDeliver());
         var delivered = new Deadline();
         Check("deadline.deliveredWorkerCannotBeGivenUp", delivered.TryAnswer() && delivered.TryDeliver() && !delivered.TryGiveUp());
         Check("deadline.onlyAClaimCanBeGivenUp", !new Deadline().TryGiveUp() && !new Deadline().TryDeliver());

@@ -13,7 +13,7 @@ using Windows.Storage.Streams;
 namespace Obritix.WinFocus;
 
 /// <summary>
-/// ocr-file. Any bitmap WinRT can decode (PNG included) is turned into a
+/// `ocr --file <image> [--max-chars N]`. Any bitmap WinRT can decode (PNG included) is turned into a
 /// SoftwareBitmap and read by the OS engine in Windows.Media.Ocr; the answer
 /// is one JSON object on stdout, always within a bounded time.
 /// </summary>

@@ -15,7 +15,7 @@ using Windows.Storage.Streams;
 namespace Obritix.WinFocus;
 
 /// <summary>
-/// `pdf-ocr-file <pdf> [--pages a,b,c]` renders each requested page and runs the WinRT
+/// `pdfocr --file <pdf> [--pages a,b,c]` renders each requested page and runs the WinRT
 /// Windows.Media.Ocr engine in-process, printing `{"ok":true,"ms":N,"pages":[{"page":N,"text":"…"}]}`
 /// or `{"ok":false,"reason":"…"}`.
 /// </summary>
@@ -26,12 +26,12 @@ internal static class PdfOcrFile
     public static int Run(string[] args)
     {
         var pages = new List<uint>();
-        var pi = Array.IndexOf(args, "--pages");
-        if (pi >= 0 && pi + 1 < args.Length)
+        var at = Array.IndexOf(args, "--pages");
+        if (at >= 0 && at + 1 < args.Length)
         {
             // Tokens that fail to parse or are zero are dropped silently; duplicates stay, so a
             // repeated page is recognized and reported twice.
-            foreach (var tok in args[pi + 1].Split(','))
+            foreach (var tok in args[at + 1].Split(','))
                 if (uint.TryParse(tok, out var n) && n >= 1) pages.Add(n);
         }
 
@@ -99,12 +99,12 @@ internal static class PdfOcrFile
                         DestinationHeight = (uint)Math.Max(1, Math.Floor(size.Height * renderScale)),
                     };
 
-                    using var collector = new InMemoryRandomAccessStream();
-                    await page.RenderToStreamAsync(collector, options);
-                    var decoder = await BitmapDecoder.CreateAsync(collector);
-                    using var software = await decoder.GetSoftwareBitmapAsync(
+                    using var rendered = new InMemoryRandomAccessStream();
+                    await page.RenderToStreamAsync(rendered, options);
+                    var decoder = await BitmapDecoder.CreateAsync(rendered);
+                    using var bitmap = await decoder.GetSoftwareBitmapAsync(
                         BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
-                    var result = await engine.RecognizeAsync(software);
+                    var result = await engine.RecognizeAsync(bitmap);
                     var sb = new StringBuilder();
                     // Recognized lines are joined with a single newline and no trailing separator.
                     foreach (var line in result.Lines)

@@ -58,17 +58,17 @@ internal static class Program
     // Reads one LF-terminated line byte-by-byte.
     private static string? ReadLine()
     {
-        var sb = new List<byte>(128);
+        var bytes = new List<byte>(128);
         while (true)
         {
             int b = _stdin.ReadByte();
             if (b < 0) return null;
-            if (b == '\n') return Encoding.UTF8.GetString(sb.ToArray());
+            if (b == '\n') return Encoding.UTF8.GetString(bytes.ToArray());
             // CR is dropped so CRLF callers parse the same as LF callers.
             if (b == '\r') continue;
-            sb.Add((byte)b);
+            bytes.Add((byte)b);
             // A line over 4096 bytes is treated as end of input, which ends the main loop.
-            if (sb.Count > 4096) return null;
+            if (bytes.Count > 4096) return null;
         }
     }
 
