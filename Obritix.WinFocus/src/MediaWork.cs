@@ -82,8 +82,7 @@ static class MediaWork
             // Excluded apps are skipped before their status is read, so a playing excluded app
             // does not count toward "nothing_playing".
             if (MediaSessions.IsExcluded(AppOf(session), exclude)) continue;
-            var status = StatusOf(session);
-            if (status != GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing) continue;
+            if (StatusOf(session) != GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing) continue;
             anyPlaying = true;
             // Once the caller has given up, no further pauses are sent. The ones already accepted
             // are played back below.
@@ -128,8 +127,7 @@ static class MediaWork
             var allDown = true;
             foreach (var session in paused)
             {
-                var current = StatusOf(session);
-                if (current == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing) allDown = false;
+                if (StatusOf(session) == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing) allDown = false;
             }
             if (allDown) break;
             Thread.Sleep(SETTLE_POLL_MS);
@@ -369,7 +367,7 @@ static class MediaWork
         {
             var info = session.GetPlaybackInfo();
             // A missing playback info becomes null, which StatusWord reports as "unknown".
-            return info == null ? (GlobalSystemMediaTransportControlsSessionPlaybackStatus?)null : info.PlaybackStatus;
+            return info == null ? null : info.PlaybackStatus;
         }
         catch
         {

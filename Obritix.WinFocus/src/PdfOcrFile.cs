@@ -121,7 +121,7 @@ internal static class PdfOcrFile
         {
             w.WriteStartObject();
             w.WriteBoolean("ok", true);
-            w.WriteNumber("ms", (int)sw.ElapsedMilliseconds);
+            w.WriteNumber("ms", sw.ElapsedMilliseconds);
             w.WriteStartArray("pages");
             foreach (var (page, text) in pageResults)
             {

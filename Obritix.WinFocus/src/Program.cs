@@ -85,11 +85,10 @@ static class PictureFile
                     if (scale < 1) {
                         // Never return an empty image: the long side fits `cap` and the
                         // short side keeps at least 1px.
-                        uint dw = (uint)Math.Max(1, Math.Floor(decoder.PixelWidth * scale));
+                        xform.ScaledWidth = (uint)Math.Max(1, Math.Floor(decoder.PixelWidth * scale));
                         // Floor keeps both sides within the cap. Max(1, ...) keeps a thin strip,
                         // such as 10000x3, from shrinking to zero height.
-                        uint dh = (uint)Math.Max(1, Math.Floor(decoder.PixelHeight * scale));
-                        xform.ScaledWidth = dw; xform.ScaledHeight = dh;
+                        xform.ScaledHeight = (uint)Math.Max(1, Math.Floor(decoder.PixelHeight * scale));
                         xform.InterpolationMode = Windows.Graphics.Imaging.BitmapInterpolationMode.Fant;
                     }
                     using var bitmap = await decoder.GetSoftwareBitmapAsync(
@@ -98,7 +97,7 @@ static class PictureFile
                         Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation,
                         Windows.Graphics.Imaging.ColorManagementMode.ColorManageToSRgb);
                     // The reported size is read back from the decoded bitmap, so it reflects
-                    // orientation and rounding rather than the requested dw/dh.
+                    // orientation and rounding rather than the requested size.
                     width = (uint)bitmap.PixelWidth;
                     height = (uint)bitmap.PixelHeight;
                     jpeg = await Jpeg(bitmap);
