@@ -43,8 +43,6 @@ static class MediaWork
     static GlobalSystemMediaTransportControlsSessionManager manager;
     static string lastError;
 
-    // ---- stateNow ----------------------------------------------------------
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal static string StateNow()
     {
@@ -67,8 +65,6 @@ static class MediaWork
             w.WriteEndArray();
         });
     }
-
-    // ---- pauseNow ----------------------------------------------------------
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal static string PauseNow(string[] exclude, MediaSessions.Deadline deadline)
@@ -196,8 +192,6 @@ static class MediaWork
         return MediaSessions.Fail("timeout");
     }
 
-    // ---- resumeNow ---------------------------------------------------------
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal static string ResumeNow(string token, string[] apps)
     {
@@ -307,8 +301,6 @@ static class MediaWork
         }
         return resumed;
     }
-
-    // ---- Shared ------------------------------------------------------------
 
     /// <summary>Null when WinRT could not hand over its session list; `lastError`
     /// says why.</summary>
